@@ -130,8 +130,8 @@ namespace Torrodex.Feats
         }
 
         // The map has no discovery ledger: UpdateExplore reveals a circle and reports nothing,
-        // so the school counts newly explored pixels as they are set — Exploration on land,
-        // Cartography on the boat, with a pixel of land worth more than a pixel of sea.
+        // so the school counts newly explored pixels as they are set — Cartography on land,
+        // Navigation on the boat, with a pixel of land worth more than a pixel of sea.
         static int s_newPixels;
         static bool s_exploring;
         [HarmonyPatch(typeof(Minimap), nameof(Minimap.UpdateExplore))]
@@ -146,7 +146,7 @@ namespace Torrodex.Feats
                 s_exploring = player != null && player == Player.m_localPlayer; // counted through Minimap.Explore below
                 if (!s_exploring) return;
                 bool sea = Ship.GetLocalShip() != null;
-                float f = TorrodexSkills.Factor(player, sea ? SkillId.Cartography : SkillId.Exploration);
+                float f = TorrodexSkills.Factor(player, sea ? SkillId.Navigation : SkillId.Cartography);
                 // The radius grows by up to 50% at a full factor, and the finalizer restores it
                 // even if the call throws.
                 if (f > 0f) __instance.m_exploreRadius = __state * (1f + (sea ? 0.5f : 0.5f) * f);
@@ -160,7 +160,7 @@ namespace Torrodex.Feats
                 bool sea = Ship.GetLocalShip() != null;
                 // Sea pixels are worth 0.01 points and land pixels 0.03; for example 100 new
                 // pixels on land give 3 points.
-                TorrodexSkills.Raise(player, sea ? SkillId.Cartography : SkillId.Exploration, s_newPixels * (sea ? 0.01f : 0.03f));
+                TorrodexSkills.Raise(player, sea ? SkillId.Navigation : SkillId.Cartography, s_newPixels * (sea ? 0.01f : 0.03f));
                 s_newPixels = 0;
             }
         }
