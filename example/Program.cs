@@ -32,7 +32,9 @@ public static class Host
             if (char.IsLower(name[0]) || name is "Karve" or "VikingShip") prefab.AddComponent<Piece>().m_icon = icon;
             else
             {
-                prefab.AddComponent<ItemDrop>().m_itemData.m_shared.m_icons = new[] { icon };
+                ItemDrop.ItemData.SharedData shared = prefab.AddComponent<ItemDrop>().m_itemData.m_shared;
+                shared.m_name = "$item_" + name.ToLower();
+                shared.m_icons = new[] { icon };
                 db.m_items.Add(prefab);
             }
             scene.m_prefabs.Add(prefab);
