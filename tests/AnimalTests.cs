@@ -274,9 +274,10 @@ public class AnimalTests : GameTest
         SetLevel(SkillId.Butchery, 100f);
         Character wolf = Spawn<Character>(Creature("Wolf"), Near);
         deer.m_character.m_lastHit = new HitData { m_attacker = wolf.GetZDOID() };
+        deer.m_character.m_nview.GetZDO().Set(ZDOVars.s_level, 1);
         int total = 0;
         for (int n = 0; n < 100; n++) total += deer.GenerateDropList().Where(e => e.Key.name != "TrophyDeer").Sum(e => e.Value);
-        Assert.InRange(total, 600 * 3 / 2, 600 * 5 / 2);
+        Assert.InRange(total, 260, 340);
         deer.m_character.m_lastHit = null;
         SetLevel(SkillId.Butchery, 0f);
         Assert.Equal(0f, Gain(SkillId.Butchery, () => deer.GenerateDropList()));
