@@ -60,14 +60,16 @@ public abstract class GameTest
     /// <summary>An item prefab the game's databases know.</summary>
     protected static ItemDrop Item(string name, Action<ItemDrop.ItemData.SharedData> shared = null)
     {
-        GameObject known = ObjectDB.instance.GetItemPrefab(name);
-        if (known) return known.GetComponent<ItemDrop>();
-        GameObject go = Prefab(name, typeof(ItemDrop));
+        GameObject go = ObjectDB.instance.GetItemPrefab(name);
+        if (!go)
+        {
+            go = Prefab(name, typeof(ItemDrop));
+            go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + name.ToLower();
+            ObjectDB.instance.m_items.Add(go);
+            ZNetScene.instance.m_prefabs.Add(go);
+        }
         var drop = go.GetComponent<ItemDrop>();
-        drop.m_itemData.m_shared.m_name = "$item_" + name.ToLower();
         shared?.Invoke(drop.m_itemData.m_shared);
-        ObjectDB.instance.m_items.Add(go);
-        ZNetScene.instance.m_prefabs.Add(go);
         return drop;
     }
 
