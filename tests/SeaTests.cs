@@ -85,7 +85,7 @@ public class SeaTests : GameTest
         SetLevel(SkillId.Navigation, 0f);
         Assert.Equal(0f, ship.GetWindAngleFactor());
         SetLevel(SkillId.Navigation, 100f);
-        Assert.Equal(Core.Tuning.WindAngleFactor(Mathf.Sqrt(3f) / 2f, 1f), ship.GetWindAngleFactor(), 0.001f);
+        Assert.Equal(Core.Tuning.WindAngleFactor((float)System.Math.Sqrt(3) / 2f, 1f), ship.GetWindAngleFactor(), 0.001f);
         Assert.True(ship.GetWindAngleFactor() > 0.1f);
 
         // running before the wind a navigator's curve differs from the game's; without Navigation the game's stands

@@ -49,8 +49,6 @@ namespace UnityEngine
             return copy.m_components.FirstOrDefault(c => c.GetType() == original.GetType()) as T;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, Vector3.zero, Quaternion.identity);
-
         public static void Destroy(Object o)
         {
             if (Dead(o)) return;
@@ -74,7 +72,7 @@ namespace UnityEngine
                 .SelectMany(g => g.m_components.Cast<Object>().Prepend(g)).OfType<T>().Where(x => x).ToArray();
     }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public sealed class GameObject : Object
     {
@@ -323,13 +321,6 @@ namespace UnityEngine
             Console.Error.WriteLine($"[{type}] {condition}");
             logMessageReceived?.Invoke(condition, stackTrace, type);
         }
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Application.Log(LogType.Warning, message?.ToString(), "");
-        public static void LogError(object message) => Application.Log(LogType.Error, message?.ToString(), "");
     }
 
     /// <summary>There is no renderer here, so no screenshot is taken.</summary>

@@ -94,7 +94,6 @@ public class PlayerProfile
     }
 
     public void SetName(string name) => m_playerName = name;
-    public string GetName() => m_playerName;
     public long GetPlayerID() => m_playerID;
     /// <summary>The stand-in keeps profiles in memory only.</summary>
     public void Save() { }

@@ -149,7 +149,6 @@ public class ZNetScene : MonoBehaviour
     void Awake() => instance = this;
 
     public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p != null && p.name == name);
-    public GameObject GetPrefab(int hash) => m_prefabs.FirstOrDefault(p => p != null && p.name.GetStableHashCode() == hash);
 
     public GameObject FindInstance(ZDOID id)
         => FindObjectsByType<ZNetView>(FindObjectsSortMode.None).FirstOrDefault(v => v.IsValid() && v.GetZDO().m_uid == id)?.gameObject;
@@ -163,11 +162,7 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance;
     readonly Dictionary<string, Delegate> m_functions = new();
 
-    public void Register(string name, Action<long> f) => m_functions[name] = f;
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
