@@ -195,25 +195,6 @@ public class SeaTests : GameTest
         }
     }
 
-    /// <summary>How far the map is explored around a point, walked out in 2 m steps in eight directions.</summary>
-    static float ExploredRadius(Vector3 at)
-    {
-        Minimap mm = Minimap.instance;
-        float sum = 0f;
-        for (int d = 0; d < 8; d++)
-        {
-            Vector3 dir = Quaternion.Euler(0f, d * 45f, 0f) * Vector3.forward;
-            float r = 0f;
-            for (; r < 200f; r += 2f)
-            {
-                mm.WorldToPixel(at + dir * r, out int x, out int y);
-                if (!mm.m_explored[y * mm.m_textureSize + x]) break;
-            }
-            sum += r;
-        }
-        return sum / 8f;
-    }
-
     [Fact]
     public void A_cartographer_uncovers_more_land_and_a_navigator_more_sea()
     {
@@ -224,8 +205,9 @@ public class SeaTests : GameTest
             P.transform.position = new Vector3(-3000f - 400f * k, 40f, -3000f);
             int before = Explored();
             float points = Gain(SkillId.Cartography, () => Engine.Run(2.5f));
-            radius[k] = ExploredRadius(P.transform.position);
-            if (k == 0) Assert.Equal((Explored() - before) * 0.03f, points, 0.01f);
+            int uncovered = Explored() - before;
+            radius[k] = Mathf.Sqrt(uncovered * 144f / Mathf.PI); // the circle's radius from its area in 12 m pixels
+            if (k == 0) Assert.Equal(uncovered * 0.03f, points, 0.01f);
             Assert.Equal(0f, Gain(SkillId.Cartography, () => Engine.Run(2.5f)));
             Assert.Equal(50f, Minimap.instance.m_exploreRadius);
         }

@@ -204,11 +204,12 @@ namespace UnityEngine
         readonly MonoBehaviour m_owner;
         readonly Stack<IEnumerator> m_stack = new();
         float m_untilTime = float.MinValue, m_untilReal = float.MinValue;
+        long m_untilFrame;
         internal bool m_endOfFrame, m_done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_stack.Push(routine); }
 
-        internal bool Ready => Time.time >= m_untilTime && Time.realtimeSinceStartup >= m_untilReal;
+        internal bool Ready => Engine.s_frame >= m_untilFrame && Time.time >= m_untilTime && Time.realtimeSinceStartup >= m_untilReal;
 
         /// <summary>Runs the innermost enumerator to its next yield; a yielded enumerator runs nested at once,
         /// and its caller goes on when it ends.</summary>
@@ -226,7 +227,7 @@ namespace UnityEngine
                     case WaitForSeconds w: m_untilTime = Time.time + w.m_seconds; return;
                     case WaitForSecondsRealtime w: m_untilReal = Time.realtimeSinceStartup + w.m_seconds; return;
                     case WaitForEndOfFrame: m_endOfFrame = true; return;
-                    default: m_untilTime = Time.time + 1e-6f; return; // null and the rest: the next frame
+                    default: m_untilFrame = Engine.s_frame + 1; return; // null and the rest: the next frame
                 }
             }
             m_done = true;
@@ -238,11 +239,13 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> s_objects = new();
         internal static readonly List<Coroutine> s_coroutines = new();
+        internal static long s_frame;
         static readonly Dictionary<(Type, string), MethodInfo> s_methods = new();
 
         /// <summary>One frame: the clock moves by dt, behaviours start and update, coroutines go on.</summary>
         public static void Frame(float dt)
         {
+            s_frame++;
             Time.deltaTime = dt;
             Time.time += dt;
             Time.realtimeSinceStartup += dt;
