@@ -44,9 +44,7 @@ public static class Host
         main.GetComponent<ZoneSystem>().m_locationIcons["StartTemple"] = Vector3.zero;
         main.SetActive(true);
 
-        Player player = Game.instance.SpawnPlayer(new Vector3(0f, 40f, 0f));
-        Engine.Frame(0.05f);
-        return player;
+        return Game.instance.SpawnPlayer(new Vector3(0f, 40f, 0f));
     }
 
     static void Main()
