@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Torrodex.Feats;
 using UnityEngine;
@@ -212,7 +211,7 @@ public class AnimalTests : GameTest
             young = Aged();
             Assert.Equal(2f, Gain(SkillId.Breeding, young.GrowUpdate), 0.01f);
             Assert.False(young);
-            Assert.Contains(("Torrodex_Raise", new object[] { (int)SkillId.Breeding, 2f }), peer.m_routed.Select(r => (r.method, r.parameters)), new RoutedEq());
+            Assert.Contains(peer.m_routed, r => r.method == "Torrodex_Raise" && r.parameters.SequenceEqual(new object[] { (int)SkillId.Breeding, 2f }));
 
             GameObject egg = Prefab("ChickenEgg", typeof(ZNetView), typeof(ItemDrop), typeof(EggGrow));
             egg.GetComponent<EggGrow>().m_grownPrefab = Creature("Chicken");
@@ -230,12 +229,6 @@ public class AnimalTests : GameTest
         finally { Gone(other, peer); }
         foreach (Character c in Object.FindObjectsByType<Character>(FindObjectsSortMode.None))
             if (c is not Player) c.m_nview.Destroy();
-    }
-
-    sealed class RoutedEq : IEqualityComparer<(string, object[])>
-    {
-        public bool Equals((string, object[]) a, (string, object[]) b) => a.Item1 == b.Item1 && a.Item2.SequenceEqual(b.Item2);
-        public int GetHashCode((string, object[]) r) => r.Item1.GetHashCode();
     }
 
     [Fact]

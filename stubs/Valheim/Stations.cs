@@ -81,6 +81,19 @@ public class Fermenter : MonoBehaviour
 
 public class Windmill : MonoBehaviour { }
 
+/// <summary>A machine's clock in its ZDO: the time of its last update.</summary>
+static class LastUpdate
+{
+    /// <summary>Seconds since the last update, whose time becomes now; -1 at the first update.</summary>
+    internal static float Restamp(ZDO zdo, int key)
+    {
+        DateTime now = ZNet.instance.GetTime();
+        long last = zdo.GetLong(key);
+        zdo.Set(key, now.Ticks);
+        return last == 0L ? -1f : (float)(now - new DateTime(last)).TotalSeconds;
+    }
+}
+
 /// <summary>Ore goes in a queue; each product takes m_secPerProduct seconds of work and m_fuelPerProduct fuel
 /// (none where m_maxFuel is 0), worked off in whole seconds since the last update.</summary>
 public class Smelter : MonoBehaviour
@@ -142,11 +155,9 @@ public class Smelter : MonoBehaviour
     public void UpdateSmelter()
     {
         if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
-        DateTime now = ZNet.instance.GetTime();
-        long last = Zdo.GetLong(ZDOVars.s_startTime);
-        Zdo.Set(ZDOVars.s_startTime, now.Ticks);
-        if (last == 0L) return;
-        float acc = GetAccumulator() + (float)(now - new DateTime(last)).TotalSeconds;
+        float dt = LastUpdate.Restamp(Zdo, ZDOVars.s_startTime);
+        if (dt < 0f) return;
+        float acc = GetAccumulator() + dt;
         float bake = GetBakeTimer();
         while (acc >= 1f)
         {
@@ -214,11 +225,9 @@ public class Beehive : MonoBehaviour
     {
         if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
         ZDO zdo = m_nview.GetZDO();
-        DateTime now = ZNet.instance.GetTime();
-        long last = zdo.GetLong(ZDOVars.s_lastTime);
-        zdo.Set(ZDOVars.s_lastTime, now.Ticks);
-        if (last == 0L || !CheckBiome() || !HaveFreeSpace()) return;
-        float product = zdo.GetFloat(ZDOVars.s_product) + (float)(now - new DateTime(last)).TotalSeconds;
+        float dt = LastUpdate.Restamp(zdo, ZDOVars.s_lastTime);
+        if (dt < 0f || !CheckBiome() || !HaveFreeSpace()) return;
+        float product = zdo.GetFloat(ZDOVars.s_product) + dt;
         if (product >= m_secPerUnit)
         {
             int units = (int)(product / m_secPerUnit);
