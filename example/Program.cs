@@ -39,6 +39,7 @@ public static class Host
             }
             scene.m_prefabs.Add(prefab);
         }
+        main.GetComponent<StoreGui>().m_coinPrefab = db.GetItemPrefab("Coins").GetComponent<ItemDrop>();
         db.m_StatusEffects.Add(new SE_Rested { name = "Rested", m_name = "$se_rested" });
         db.m_StatusEffects.Add(new SE_Stats { name = "Resting", m_name = "$se_resting" });
         main.GetComponent<ZoneSystem>().m_locationIcons["StartTemple"] = Vector3.zero;

@@ -114,7 +114,6 @@ public class DailyTests : GameTest
         var cheap = new Trader.TradeItem { m_prefab = Item("Cheap"), m_price = 1 };
         trader.m_items.AddRange(new[] { bait, cheap });
         StoreGui gui = StoreGui.instance;
-        gui.m_coinPrefab = coins;
         P.GetInventory().RemoveAll();
         P.GetInventory().AddItem(coins.gameObject, 500);
 
@@ -142,6 +141,11 @@ public class DailyTests : GameTest
         gui.m_selectedItem = bait;
         Engine.Frame(0.05f);
         Assert.True(gui.m_buyButtonInteractable);
+        P.GetInventory().RemoveItem("$item_coins", 3);
+        Engine.Frame(0.05f);
+        Assert.False(gui.m_buyButtonInteractable);
+        gui.BuySelectedItem();
+        Assert.Equal(5, gui.GetPlayerCoins());
         Assert.Equal(new[] { 10, 1 }, trader.m_items.Select(i => i.m_price));
 
         ItemDrop ruby = Item("Ruby", s => s.m_value = 30);
