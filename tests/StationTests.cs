@@ -18,13 +18,15 @@ public class StationTests : GameTest
         return Spawn<Fermenter>(prefab, At);
     }
 
-    static Smelter Machine(string name, string ore, string product, int maxFuel = 20)
+    static Smelter Machine(string name, string ore, string product, int maxFuel = 20) => Spawn<Smelter>(MachinePrefab(name, ore, product, maxFuel), At);
+
+    static GameObject MachinePrefab(string name, string ore, string product, int maxFuel = 20)
     {
         GameObject prefab = Prefab(name, typeof(ZNetView), typeof(Smelter));
         Smelter s = prefab.GetComponent<Smelter>();
         s.m_maxFuel = maxFuel;
         s.m_conversion.Add(new Smelter.ItemConversion { m_from = Item(ore), m_to = Item(product) });
-        return Spawn<Smelter>(prefab, At);
+        return prefab;
     }
 
     /// <summary>4 ore and 10 fuel (where it burns fuel), then 100 s of work in one update: the products made.</summary>
@@ -122,8 +124,10 @@ public class StationTests : GameTest
     [Fact]
     public void A_master_smelts_faster_on_less_fuel_and_the_filler_learns_by_the_bar()
     {
+        // two smelters copied from one prefab, as the game builds them: each answers its own calls
         SetLevel(SkillId.Smelting, 0f);
-        Smelter s = Machine("smelter", "CopperOre", "Copper");
+        GameObject prefab = MachinePrefab("smelter", "CopperOre", "Copper");
+        Smelter s = Spawn<Smelter>(prefab, At), master = Spawn<Smelter>(prefab, At);
         float fill = Gain(SkillId.Smelting, () => s.m_nview.InvokeRPC("RPC_AddOre", "CopperOre", false));
         s.m_nview.InvokeRPC("RPC_AddOre", "CopperOre", false);
         s.m_nview.GetZDO().Set(ZDOVars.s_queued, 0);
@@ -137,7 +141,7 @@ public class StationTests : GameTest
         s.m_nview.Destroy();
 
         SetLevel(SkillId.Smelting, 100f);
-        s = Machine("smelter", "CopperOre", "Copper");
+        s = master;
         bars = Smelt(s, "CopperOre", "Copper", out used);
         Assert.True(bars >= 4);
         Assert.Equal(6f, used, 0.05f);
@@ -264,8 +268,10 @@ public class StationTests : GameTest
     [Fact]
     public void A_log_burns_half_again_as_long_for_a_camper_up_to_the_fires_maximum()
     {
-        Fireplace fire = Spawn<Fireplace>(Prefab("fire_pit", typeof(ZNetView), typeof(Fireplace)), At);
+        GameObject prefab = Prefab("fire_pit", typeof(ZNetView), typeof(Fireplace));
+        Fireplace fire = Spawn<Fireplace>(prefab, At), other = Spawn<Fireplace>(prefab, At);
         ZDO zdo = fire.m_nview.GetZDO();
+        other.m_nview.GetZDO().Set(ZDOVars.s_fuel, 2f);
         foreach (var (level, from, to) in new[] { (0f, 2f, 3f), (100f, 2f, 3.5f), (100f, 9f, 10f) })
         {
             SetLevel(SkillId.CampLife, level);
@@ -273,7 +279,9 @@ public class StationTests : GameTest
             Assert.Equal(level > 0 ? 0f : 0.1f, Gain(SkillId.CampLife, () => fire.m_nview.InvokeRPC("RPC_AddFuel")), 0.01f);
             Assert.Equal(to, zdo.GetFloat(ZDOVars.s_fuel, 0f), 0.001f);
         }
+        Assert.Equal(2f, other.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f));
         fire.m_nview.Destroy();
+        other.m_nview.Destroy();
         SetLevel(SkillId.CampLife, 0f);
     }
 }

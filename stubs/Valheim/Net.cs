@@ -113,9 +113,13 @@ public class ZNet : MonoBehaviour
 public class ZNetView : MonoBehaviour
 {
     ZDO m_zdo;
-    readonly Dictionary<string, Delegate> m_functions = new();
+    Dictionary<string, Delegate> m_functions = new();
 
-    void Awake() => m_zdo = (ZDOMan.instance ??= new ZDOMan()).CreateNewZDO();
+    void Awake()
+    {
+        m_zdo = (ZDOMan.instance ??= new ZDOMan()).CreateNewZDO();
+        m_functions = new();
+    }
 
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
