@@ -87,12 +87,16 @@ public class SeaTests : GameTest
         SetLevel(SkillId.Navigation, 100f);
         Assert.Equal(Core.Tuning.WindAngleFactor((float)System.Math.Sqrt(3) / 2f, 1f), ship.GetWindAngleFactor(), 0.001f);
         Assert.True(ship.GetWindAngleFactor() > 0.1f);
+        ship.m_speed = Ship.Speed.Full;
+        Engine.Run(1f);
+        Assert.True(ship.GetSpeed() > 0f);
+        ship.m_speed = Ship.Speed.Stop;
 
-        // running before the wind a navigator's curve differs from the game's; without Navigation the game's stands
+        // running before the wind the navigator draws more than a beginner on the game's own curve
         ship.transform.rotation = Quaternion.LookRotation(wind);
         Assert.Equal(0.8f, ship.GetWindAngleFactor(), 0.001f);
         SetLevel(SkillId.Navigation, 0f);
-        Assert.Equal(1f, ship.GetWindAngleFactor(), 0.001f);
+        Assert.Equal(0.7f, ship.GetWindAngleFactor(), 0.001f);
         Ashore();
     }
 
@@ -108,7 +112,7 @@ public class SeaTests : GameTest
         {
             ship.m_speed = sailUp ? Ship.Speed.Full : Ship.Speed.Stop;
             body.linearVelocity = Vector3.forward * speed;
-            EnvMan.instance.m_windDir = sailUp ? Vector3.zero : Vector3.forward;
+            EnvMan.instance.m_windDir = Vector3.back; // head on: the sail draws nothing
             float got = Gain(SkillId.Seamanship, () => Engine.Run(10f));
             Assert.InRange(got, perSecond * 8.9f, perSecond * 10.01f);
         }

@@ -15,7 +15,7 @@ public class ShipControlls : MonoBehaviour
     public bool HaveValidUser() => GetUser() != 0L && Player.GetPlayer(GetUser()) != null;
 }
 
-/// <summary>A ship: its sail pushes with the wind by the wind's angle, its oars push by m_backwardForce, its
+/// <summary>A ship: its sail pushes along its bow by the wind's angle, its oars push by m_backwardForce, its
 /// rudder turns by m_rudderSpeed per control step. Players within 4 m of it are aboard.</summary>
 public class Ship : MonoBehaviour
 {
@@ -45,17 +45,18 @@ public class Ship : MonoBehaviour
     public bool IsSailUp() => m_speed is Speed.Half or Speed.Full;
     public float GetSpeed() => Vector3.Dot(m_body.linearVelocity, transform.forward);
 
-    /// <summary>The sail's share of the wind: full with the wind abeam or behind, none with the bow close into it.</summary>
+    /// <summary>The sail's share of the wind: full with the wind abeam, 0.70 with it astern, none with the
+    /// bow close into it (fading out between readings of 0.75 and 0.80).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetWindAngleFactor()
     {
         float d = Vector3.Dot(EnvMan.instance.GetWindDir(), -transform.forward);
-        return Mathf.Clamp01((0.8f - d) / 0.3f);
+        return (0.7f + 0.3f * (1f - Mathf.Abs(d))) * (1f - Mathf.Clamp01((d - 0.75f) / 0.05f));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetSailForce(float sailSize, float dt)
-        => EnvMan.instance.GetWindDir() * (m_sailForceFactor * sailSize * GetWindAngleFactor());
+        => transform.forward * (m_sailForceFactor * sailSize * GetWindAngleFactor());
 
     /// <summary>Pushes the ship: by the sail when it is up, by the oars backwards while paddling.</summary>
     public void CustomFixedUpdate(float fixedDeltaTime)
