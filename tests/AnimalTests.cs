@@ -18,21 +18,6 @@ public class AnimalTests : GameTest
         return prefab;
     }
 
-    /// <summary>A second player near by who knows breeding fully, so the local player's points can be counted.</summary>
-    static Player MasterBreeder(ZNetPeer peer)
-    {
-        Player other = OtherPlayer(Near, peer.m_uid, 90L);
-        other.m_nview.GetZDO().Set(KeyBreeding, 1f);
-        ZNet.instance.GetPeers().Add(peer);
-        return other;
-    }
-
-    static void Gone(Player other, ZNetPeer peer)
-    {
-        Object.Destroy(other.gameObject);
-        ZNet.instance.GetPeers().Remove(peer);
-    }
-
     [Fact]
     public void The_best_handler_near_tames_faster_and_every_one_near_learns()
     {
@@ -204,14 +189,17 @@ public class AnimalTests : GameTest
         Assert.True(young);
         Assert.Equal(3000f, young.m_growTime);
 
+        // a second player near by who knows breeding fully, so the local player's points can be counted
         var peer = new ZNetPeer(2013L);
-        Player other = MasterBreeder(peer);
+        Player other = OtherPlayer(Near, peer.m_uid, 90L);
+        other.m_nview.GetZDO().Set(KeyBreeding, 1f);
+        ZNet.instance.GetPeers().Add(peer);
         try
         {
             young = Aged();
             Assert.Equal(2f, Gain(SkillId.Breeding, young.GrowUpdate), 0.01f);
             Assert.False(young);
-            Assert.Contains(peer.m_routed, r => r.method == "Torrodex_Raise" && r.parameters.SequenceEqual(new object[] { (int)SkillId.Breeding, 2f }));
+            Assert.Contains(peer.m_routed, r => r.method == Shared.RaiseRpc && r.parameters.SequenceEqual(new object[] { (int)SkillId.Breeding, 2f }));
 
             GameObject egg = Prefab("ChickenEgg", typeof(ZNetView), typeof(ItemDrop), typeof(EggGrow));
             egg.GetComponent<EggGrow>().m_grownPrefab = Creature("Chicken");
@@ -226,7 +214,11 @@ public class AnimalTests : GameTest
                 if (e) e.m_nview.Destroy();
             }
         }
-        finally { Gone(other, peer); }
+        finally
+        {
+            Object.Destroy(other.gameObject);
+            ZNet.instance.GetPeers().Remove(peer);
+        }
         foreach (Character c in Object.FindObjectsByType<Character>(FindObjectsSortMode.None))
             if (c is not Player) c.m_nview.Destroy();
     }

@@ -81,9 +81,9 @@ public abstract class GameTest
     {
         GameObject go = Prefab("Player", typeof(ZNetView), typeof(Rigidbody), typeof(Skills), typeof(Player));
         go.transform.position = at;
-        go.GetComponent<Player>().m_playerID = playerID;
-        go.SetActive(true);
         var p = go.GetComponent<Player>();
+        p.m_playerID = playerID;
+        go.SetActive(true);
         p.m_nview.GetZDO().SetOwner(peer);
         return p;
     }

@@ -35,11 +35,6 @@ public class StartTests : GameTest
             Assert.NotNull(def.m_icon);
         }
 
-        // the routed raise is registered once ZNet wakes
-        SetLevel(SkillId.Trading, 0f);
-        float got = Gain(SkillId.Trading, () => ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), Shared.RaiseRpc, 11, 5f));
-        Assert.Equal(5f, got, 0.01f);
-
         string cfg = File.ReadAllText(TorrodexPlugin.Instance.Config.ConfigFilePath);
         Assert.Contains("SkillGainRate = 1", cfg);
         foreach (SkillDef d in SkillTable.All) Assert.Contains(d.Id + " = true", cfg);

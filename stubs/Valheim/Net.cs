@@ -113,7 +113,7 @@ public class ZNet : MonoBehaviour
 public class ZNetView : MonoBehaviour
 {
     ZDO m_zdo;
-    Dictionary<string, Delegate> m_functions = new();
+    Dictionary<string, Delegate> m_functions;
 
     void Awake()
     {
