@@ -88,8 +88,8 @@ namespace Torrodex.Feats
                 // Shared.Factor.
                 float f = p == Player.m_localPlayer ? TorrodexSkills.LocalFactor(SkillId.Navigation) : Shared.Factor(p, SkillId.Navigation);
                 if (f <= 0f) return true;
-                // The dot product is 1 when the wind comes from straight behind and −1 when it
-                // comes head on.
+                // The dot product is 1 when the wind comes head on and −1 when it comes from
+                // straight behind.
                 float d = Vector3.Dot(EnvMan.instance.GetWindDir(), -__instance.transform.forward);
                 __result = Tuning.WindAngleFactor(d, f);
                 // Returning false skips the game's own curve completely.
@@ -118,8 +118,8 @@ namespace Torrodex.Feats
                     // Gain grows with speed up to 6, then stays flat; speeds of 1 or less give
                     // nothing under sail.
                     TorrodexSkills.Raise(__instance, SkillId.Seamanship, 0.08f * Mathf.Min(1f, speed / 6f) * dt);
-                    // Navigation grows only with a following wind (dot above 0.5) that the sail
-                    // actually catches.
+                    // Navigation grows only close-hauled (wind from ahead, dot above 0.5) while the
+                    // sail still catches it.
                     if (Vector3.Dot(EnvMan.instance.GetWindDir(), -ship.transform.forward) > 0.5f
                         && ship.GetWindAngleFactor() > 0.05f)
                         TorrodexSkills.Raise(__instance, SkillId.Navigation, 0.05f * dt);
