@@ -87,9 +87,9 @@ namespace Torrodex.Core
         /// <summary>Close-hauled: between these readings of the wind off the bow the sails' pull fades to nothing.</summary>
         public const float CloseHauledFrom = 0.75f;
         public const float CloseHauledTo = 0.80f;
-        /// <summary>Both close-hauled bounds move up by this much at Seamanship 100.</summary>
+        /// <summary>Both close-hauled bounds move up by this much at Navigation 100.</summary>
         public const float CloseHauledGainAt100 = 0.1f;
-        /// <summary>The near-beam floor, rising to RunningFloorAt100 at Seamanship 100.</summary>
+        /// <summary>The near-beam floor, rising to RunningFloorAt100 at Navigation 100.</summary>
         public const float RunningFloor = 0.70f;
         public const float RunningFloorAt100 = 0.80f;
         public const float SeaSightAt100 = 0.5f;
@@ -179,10 +179,8 @@ namespace Torrodex.Core
             // The pull is full with the wind on the beam (reading 0) and falls to the floor at a
             // reading of ±1. With f = 0 and a reading of 0.5, that gives 0.7 + 0.3 × 0.5 = 0.85.
             float onBeam = floor + (1f - floor) * (1f - System.Math.Abs(dotWindBow));
-            // These literals equal CloseHauledFrom/To and CloseHauledGainAt100, so they must
-            // change together with those constants. At f = 0 the fade runs from 0.75 to 0.80; at f
-            // = 1 it runs from 0.85 to 0.90.
-            float from = 0.75f + 0.1f * f, to = 0.8f + 0.1f * f;
+            // At f = 0 the fade runs from 0.75 to 0.80; at f = 1 it runs from 0.85 to 0.90.
+            float from = CloseHauledFrom + CloseHauledGainAt100 * f, to = CloseHauledTo + CloseHauledGainAt100 * f;
             // Only positive readings can fade the pull, and a reading of 0.775 at f = 0 halves it.
             // Negative readings keep the onBeam value.
             float close = dotWindBow <= from ? 0f
@@ -192,10 +190,10 @@ namespace Torrodex.Core
 
         /// <summary>A meal's points: the base cut among its kinds (0 when the food counts for none).</summary>
         public static float MealPoints(float health, float stamina, float eitr, int kinds)
-            => kinds <= 0 ? 0f : (10f + 0.1f * (health + stamina + eitr)) / kinds;
+            => kinds <= 0 ? 0f : (FoodPointsBase + FoodPointsPerValue * (health + stamina + eitr)) / kinds;
 
         /// <summary>A forecast's lead in seconds: none at zero, from one minute up to ten at 100.</summary>
         public static float ForecastLead(float f)
-            => f <= 0f ? 0f : (60f + 540f * Clamp01(f));
+            => f <= 0f ? 0f : (ForecastMinLead + (ForecastMaxLead - ForecastMinLead) * Clamp01(f));
     }
 }
