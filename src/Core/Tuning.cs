@@ -42,7 +42,7 @@ namespace Torrodex.Core
         public const float TamePointsTick = 0.15f;
         public const float TamePointsDone = 10f;
         public const float TamePointsPet = 0.5f;
-        /// <summary>Petting points come at most this often per animal.</summary>
+        /// <summary>Petting points come at most once in this many seconds, across all animals.</summary>
         public const float PetPointsCooldown = 30f;
 
         /// <summary>A failed breeding's cooldown is cut by this much at Breeding 100.</summary>

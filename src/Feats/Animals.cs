@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
+using Torrodex.Core;
 using UnityEngine;
 
 namespace Torrodex.Feats;
@@ -13,9 +14,6 @@ namespace Torrodex.Feats;
 /// </summary>
 internal static class Animals
 {
-    /// <summary>
-    /// Also used as the 60-second petting cooldown below.
-    /// </summary>
     private const float TameRange = 60f;
 
     /// <summary>
@@ -36,8 +34,8 @@ internal static class Animals
             Vector3 p = __instance.transform.position;
             // The best handler at full skill doubles the time taken off on each call; at skill 0
             // nothing changes.
-            time *= 1f + 1f * Shared.Best(p, TameRange, SkillId.AnimalHandling);
-            Shared.RaiseNearby(p, TameRange, SkillId.AnimalHandling, 0.15f);
+            time *= 1f + Tuning.TameSpeedAt100 * Shared.Best(p, TameRange, SkillId.AnimalHandling);
+            Shared.RaiseNearby(p, TameRange, SkillId.AnimalHandling, Tuning.TamePointsTick);
         }
     }
 
@@ -54,7 +52,7 @@ internal static class Animals
         private static void Postfix(Tameable __instance, bool __state)
         {
             if (!__state || __instance.m_character == null || !__instance.m_character.IsTamed()) return;
-            Shared.Raise(Player.GetClosestPlayer(__instance.transform.position, 30f), SkillId.AnimalHandling, 10f);
+            Shared.Raise(Player.GetClosestPlayer(__instance.transform.position, 30f), SkillId.AnimalHandling, Tuning.TamePointsDone);
         }
     }
 
@@ -67,11 +65,11 @@ internal static class Animals
             if (hold || alt || user != Player.m_localPlayer || __instance.m_character == null || !__instance.m_character.IsTamed()) return;
             ZDOID id = __instance.m_character.GetZDOID();
             // The 60-second wait counts per animal, by its ZDOID.
-            if (s_lastPet.TryGetValue(id, out float last) && Time.time - last < TameRange) return;
+            if (s_lastPet.TryGetValue(id, out float last) && Time.time - last < Tuning.PetHealCooldown) return;
             s_lastPet[id] = Time.time;
             // Petting pays points at most once every 30 seconds, across all animals.
-            if (Time.time - s_lastPetPoints >= 30f) { s_lastPetPoints = Time.time; TorrodexSkills.Raise(Player.m_localPlayer, SkillId.AnimalHandling, 0.5f); }
-            float bonus = __instance.m_character.GetMaxHealth() * Torrodex.Core.Tuning.Chance(0.10f, TorrodexSkills.LocalFactor(SkillId.AnimalHandling));
+            if (Time.time - s_lastPetPoints >= Tuning.PetPointsCooldown) { s_lastPetPoints = Time.time; TorrodexSkills.Raise(Player.m_localPlayer, SkillId.AnimalHandling, Tuning.TamePointsPet); }
+            float bonus = __instance.m_character.GetMaxHealth() * Tuning.Chance(Tuning.PetHealAt100, TorrodexSkills.LocalFactor(SkillId.AnimalHandling));
             var c = __instance.m_character;
             // Heals only when the share comes to at least 1 point and the animal is hurt.
             if (bonus >= 1f && c.GetHealth() < c.GetMaxHealth()) c.Heal(bonus, showText: true);
@@ -93,12 +91,12 @@ internal static class Animals
             __state = new State { Chance = __instance.m_pregnancyChance, Duration = __instance.m_pregnancyDuration };
             if (__instance.m_nview == null || !__instance.m_nview.IsValid() || !__instance.m_nview.IsOwner()) return;
             if (!Cfg.Enabled(SkillId.Breeding)) return;
-            float s = Shared.Best(__instance.transform.position, 30f, SkillId.Breeding);
+            float s = Shared.Best(__instance.transform.position, Tuning.BreedRange, SkillId.Breeding);
             __state.Skill = s;
             // A best breeder at full skill halves the stored pregnancy chance, e.g. 0.5 becomes
             // 0.25.
-            __instance.m_pregnancyChance = __state.Chance * (1f - 0.5f * s);
-            __instance.m_pregnancyDuration = Torrodex.Core.Tuning.Shorter(__state.Duration, 0.4f, s);
+            __instance.m_pregnancyChance = __state.Chance * (1f - Tuning.BreedFailCutAt100 * s);
+            __instance.m_pregnancyDuration = Tuning.Shorter(__state.Duration, Tuning.PregnancyShorterAt100, s);
             // a due pregnancy gives birth in this call — only a true birth is rewarded
             __state.Due = __instance.IsPregnant() && __instance.IsDue();
         }
@@ -110,11 +108,11 @@ internal static class Animals
             // the first birth is there — luck may add a twin of the same kind
             Vector3 at = __instance.transform.position;
             if (__instance.m_offspring != null && __instance.m_offspring.GetComponent<Character>() != null)
-                Shared.RaiseNearby(at, 30f, SkillId.Breeding, 5f);
+                Shared.RaiseNearby(at, Tuning.BreedRange, SkillId.Breeding, Tuning.BreedPointsBirth);
             ZDO mine = __instance.m_nview.GetZDO();
             // The flag marks the birth just made as the twin, so a twin never brings another twin.
             if (mine.GetBool(KeyTwin, false)) { mine.Set(KeyTwin, false); return; }
-            if (Random.value >= Torrodex.Core.Tuning.Chance(0.15f, __state.Skill)) return;
+            if (Random.value >= Tuning.Chance(Tuning.TwinChance, __state.Skill)) return;
             // No twin when the parents and young near by already reach the creature limit.
             if (SpawnSystem.GetNrOfInstances(__instance.m_myPrefab, at, __instance.m_totalCheckRange, false, false)
                 + SpawnSystem.GetNrOfInstances(__instance.m_offspringPrefab, at, __instance.m_totalCheckRange, false, false)
@@ -148,10 +146,10 @@ internal static class Animals
             __state = __instance.m_growTime;
             if (!Cfg.Enabled(SkillId.Breeding) || __instance.m_nview == null || !__instance.m_nview.IsValid() || !__instance.m_nview.IsOwner()) return;
             Vector3 p = __instance.transform.position;
-            float s = Shared.Best(p, 30f, SkillId.Breeding);
-            __instance.m_growTime = Torrodex.Core.Tuning.Shorter(__state, 0.3f, s);
+            float s = Shared.Best(p, Tuning.BreedRange, SkillId.Breeding);
+            __instance.m_growTime = Tuning.Shorter(__state, Tuning.GrowFasterAt100, s);
             // Pays on each update after the shortened time is passed, not just once.
-            if (__instance.m_baseAI != null && __instance.m_baseAI.GetTimeSinceSpawned().TotalSeconds > __instance.m_growTime) Shared.RaiseNearby(p, 30f, SkillId.Breeding, 2f);
+            if (__instance.m_baseAI != null && __instance.m_baseAI.GetTimeSinceSpawned().TotalSeconds > __instance.m_growTime) Shared.RaiseNearby(p, Tuning.BreedRange, SkillId.Breeding, Tuning.BreedPointsGrown);
         }
 
         private static void Finalizer(Growup __instance, float __state) { __instance.m_growTime = __state; }
@@ -166,12 +164,12 @@ internal static class Animals
             __state = __instance.m_growTime;
             if (!Cfg.Enabled(SkillId.Breeding) || __instance.m_nview == null || !__instance.m_nview.IsValid() || !__instance.m_nview.IsOwner()) return;
             Vector3 p = __instance.transform.position;
-            float s = Shared.Best(p, 30f, SkillId.Breeding);
-            __instance.m_growTime = Torrodex.Core.Tuning.Shorter(__state, 0.3f, s);
+            float s = Shared.Best(p, Tuning.BreedRange, SkillId.Breeding);
+            __instance.m_growTime = Tuning.Shorter(__state, Tuning.GrowFasterAt100, s);
             float start = __instance.m_nview.GetZDO().GetFloat(ZDOVars.s_growStart, 0f);
             // Pays only for a single egg, not a stack, and only once its grow start is set.
             if (start > 0f && ZNet.instance.GetTimeSeconds() > start + __instance.m_growTime
-                && __instance.CanGrow() && __instance.m_item != null && __instance.m_item.m_itemData.m_stack == 1) Shared.RaiseNearby(p, 30f, SkillId.Breeding, 3f);
+                && __instance.CanGrow() && __instance.m_item != null && __instance.m_item.m_itemData.m_stack == 1) Shared.RaiseNearby(p, Tuning.BreedRange, SkillId.Breeding, Tuning.BreedPointsHatch);
         }
 
         private static void Finalizer(EggGrow __instance, float __state) { __instance.m_growTime = __state; }
@@ -193,12 +191,12 @@ internal static class Animals
             {
                 var e = __result[i]; if (e.Key == null || !IsButcherable(e.Key.name)) continue;
                 took = true;
-                int extra = Torrodex.Core.Tuning.MoreAmount(e.Value, 0.30f, s, UnityEngine.Random.value);
+                int extra = Tuning.MoreAmount(e.Value, Tuning.ButcherMoreAt100, s, UnityEngine.Random.value);
                 // Only butcherable entries are changed; other drops keep their amount.
                 if (extra != e.Value) __result[i] = new KeyValuePair<GameObject, int>(e.Key, extra);
             }
             // Points grow with the creature's level and count at least 1 level.
-            if (took) Shared.Raise(p, SkillId.Butchery, 2f * Mathf.Max(1, b.GetLevel()));
+            if (took) Shared.Raise(p, SkillId.Butchery, Tuning.ButcherPointsKill * Mathf.Max(1, b.GetLevel()));
         }
     }
 
