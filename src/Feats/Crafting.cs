@@ -1,4 +1,5 @@
 using HarmonyLib;
+using Torrodex.Core;
 using UnityEngine;
 
 namespace Torrodex.Feats;
@@ -42,7 +43,7 @@ internal static class Crafting
             Recipe r = s_recipe;
             if (r == null || r.m_item == null || !s_consumed || player != Player.m_localPlayer) return;
             // Points scale with the multi-craft count, e.g. 5 bases pay 15 points.
-            if (IsMeadBase(r.m_item.name)) TorrodexSkills.Raise(player, SkillId.Brewing, 3f * s_multi);
+            if (IsMeadBase(r.m_item.name)) TorrodexSkills.Raise(player, SkillId.Brewing, Tuning.BrewPointsCraftBase * s_multi);
         }
 
         private static void Finalizer() { s_recipe = null; }
@@ -66,7 +67,7 @@ internal static class Crafting
                 if (full <= 0) continue;
                 cloth = true;
                 // Only the part above the original amount is given back.
-                int extra = Torrodex.Core.Tuning.MoreAmount(full, 0.25f, s, Random.value) - full;
+                int extra = Tuning.MoreAmount(full, Tuning.WeaveSavedAt100, s, Random.value) - full;
                 if (extra > 0)
                 {
                     __instance.GetInventory().AddItem(r.m_resItem.gameObject, extra);
@@ -75,7 +76,7 @@ internal static class Crafting
                 }
             }
             // Points follow the multiplier even when nothing is saved.
-            if (cloth) TorrodexSkills.Raise(__instance, SkillId.Spinning, 3f * Mathf.Max(1, multiplier));
+            if (cloth) TorrodexSkills.Raise(__instance, SkillId.Spinning, Tuning.WeavePointsCraft * Mathf.Max(1, multiplier));
         }
     }
 }
