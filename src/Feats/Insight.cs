@@ -130,11 +130,11 @@ namespace Torrodex.Feats
             // Seeing it for lore comes with watching it happen: experience is time exposed to the
             // weather. Inside, or under a roof, it teaches nothing.
             bool outside = !p.InShelter() && !p.InInterior();
-            if (outside) TorrodexSkills.Raise(p, SkillId.WeatherLore, 0.025f * dt);
+            if (outside) TorrodexSkills.Raise(p, SkillId.WeatherLore, Tuning.WeatherPointsPerMinuteOutside / 60f * dt);
             // The 3-point bonus needs a real change seen outdoors; the s_lastPeriod check skips
             // the first tick, when there is nothing to compare against.
             if (s_lastPeriod >= 0 && period != s_lastPeriod && outside && now != null && now.m_name != s_lastEnv)
-                TorrodexSkills.Raise(p, SkillId.WeatherLore, 3f);
+                TorrodexSkills.Raise(p, SkillId.WeatherLore, Tuning.WeatherPointsChange);
             s_lastPeriod = period;
             s_lastEnv = now?.m_name;
 
@@ -146,7 +146,7 @@ namespace Torrodex.Feats
             bool soon = now == null || now.m_name != next.m_name;
             // Rounded up with a floor of 1, so the last seconds read "1 minute" and never 0.
             int mins = Mathf.Max(1, Mathf.CeilToInt(left / 60f));
-            if (f < 0.2f)
+            if (f < Tuning.ForecastNameFrom)
             {
                 if (!soon) return;
                 // No identification at this level: only that a turn is coming.
@@ -157,7 +157,7 @@ namespace Torrodex.Feats
             s_weatherDetail = Lang.T("torrodex_minutes", mins);
             // Above three quarters skill the period after next is added, but only when it differs
             // from the next one.
-            if (f >= 0.75f)
+            if (f >= Tuning.ForecastSecondFrom)
             {
                 var third = Predict(period + 2, biome, at);
                 if (third != null && third.m_name != next.m_name)
