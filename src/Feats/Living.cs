@@ -23,7 +23,7 @@ namespace Torrodex.Feats
                 => __state = __instance == Player.m_localPlayer && !__instance.m_knownTexts.ContainsKey(label);
             static void Postfix(Player __instance, bool __state)
             {
-                if (__state) TorrodexSkills.Raise(__instance, SkillId.RuneLore, 15f);
+                if (__state) TorrodexSkills.Raise(__instance, SkillId.RuneLore, Tuning.RunePointsNewText);
             }
         }
 
@@ -41,7 +41,7 @@ namespace Torrodex.Feats
                 // saved.
                 if (s_lastRead.TryGetValue(key, out float t) && Time.time - t < 600f) return;
                 s_lastRead[key] = Time.time;
-                TorrodexSkills.Raise(p, SkillId.RuneLore, 2f);
+                TorrodexSkills.Raise(p, SkillId.RuneLore, Tuning.RunePointsReread);
             }
         }
 
@@ -61,7 +61,7 @@ namespace Torrodex.Feats
                 known ??= "";
                 if (known.Split(';').Contains(key)) return;
                 p.m_customData[VegvisirKey] = known.Length == 0 ? key : known + ";" + key;
-                TorrodexSkills.Raise(p, SkillId.RuneLore, 10f);
+                TorrodexSkills.Raise(p, SkillId.RuneLore, Tuning.RunePointsVegvisir);
             }
         }
 
@@ -71,7 +71,7 @@ namespace Torrodex.Feats
             static void Postfix(SleepText __instance)
             {
                 if (__instance.m_dreamField == null || !__instance.m_dreamField.enabled || string.IsNullOrEmpty(__instance.m_dreamField.text)) return;
-                TorrodexSkills.RaiseLocal(SkillId.RuneLore, 5f);
+                TorrodexSkills.RaiseLocal(SkillId.RuneLore, Tuning.RunePointsDream);
             }
         }
 
@@ -87,7 +87,7 @@ namespace Torrodex.Feats
                 if (s_raising || __instance != Player.m_localPlayer) return;
                 s_raising = true; // our skills raise through this method too
                 // Example: a full RuneLore factor of 1 makes every raise 1.1 times larger.
-                try { value *= 1f + 0.1f * TorrodexSkills.Factor(__instance, SkillId.RuneLore); }
+                try { value *= 1f + Tuning.LearnFasterAt100 * TorrodexSkills.Factor(__instance, SkillId.RuneLore); }
                 finally { s_raising = false; }
             }
         }
@@ -103,7 +103,7 @@ namespace Torrodex.Feats
                 // compounded on every update.
                 if (__instance.m_character != Player.m_localPlayer || Mathf.Approximately(__instance.m_ttl, __state)) return;
                 // Up to 1.4 times at a full CampLife factor.
-                __instance.m_ttl *= 1f + 0.4f * TorrodexSkills.LocalFactor(SkillId.CampLife);
+                __instance.m_ttl *= 1f + Tuning.RestedLongerAt100 * TorrodexSkills.LocalFactor(SkillId.CampLife);
             }
         }
 
@@ -116,7 +116,7 @@ namespace Torrodex.Feats
                 => __state = __instance.m_sleeping && !sleep;
             static void Postfix(Player __instance, bool __state)
             {
-                if (__state && __instance == Player.m_localPlayer) TorrodexSkills.Raise(__instance, SkillId.CampLife, 5f);
+                if (__state && __instance == Player.m_localPlayer) TorrodexSkills.Raise(__instance, SkillId.CampLife, Tuning.CampPointsSleep);
             }
         }
 
@@ -132,7 +132,7 @@ namespace Torrodex.Feats
                 float dt = s_restTimer;
                 s_restTimer = 0;
                 if (__instance.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectResting))
-                    TorrodexSkills.Raise(__instance, SkillId.CampLife, 1f / 60f * dt);
+                    TorrodexSkills.Raise(__instance, SkillId.CampLife, Tuning.CampPointsPerMinuteResting / 60f * dt);
             }
         }
 
@@ -215,7 +215,7 @@ namespace Torrodex.Feats
                 // The ttl is read on the item's own effect, which is not null here because the
                 // prefix only marked items that have one.
                 if (mead && item.m_shared.m_consumeStatusEffect.m_ttl >= 60f)
-                    TorrodexSkills.Raise(__instance, SkillId.Drinking,  3f);
+                    TorrodexSkills.Raise(__instance, SkillId.Drinking, Tuning.DrinkPointsMead);
             }
         }
 
@@ -232,8 +232,8 @@ namespace Torrodex.Feats
                 if (k <= 0f) return;
                 // Example at a full factor: a 600 s draught drops to 420 s, any other effect grows
                 // to 780 s.
-                if (IsDraught(__result)) { __result.m_ttl *= 1f - 0.3f * k; return; }
-                __result.m_ttl *= 1f + 0.3f * k;
+                if (IsDraught(__result)) { __result.m_ttl *= 1f - Tuning.PotionCooldownCutAt100 * k; return; }
+                __result.m_ttl *= 1f + Tuning.MeadLongerAt100 * k;
             }
         }
 
@@ -252,7 +252,7 @@ namespace Torrodex.Feats
                 foreach (var f in __instance.m_foods)
                     if (f.m_item != null && f.m_item.m_shared.m_name == item.m_shared.m_name && boost > 0f)
                         // A connoisseur's kind keeps its flavour longer.
-                        f.m_time = item.m_shared.m_foodBurnTime * (1f + 0.25f * boost);
+                        f.m_time = item.m_shared.m_foodBurnTime * (1f + Tuning.FoodLongerAt100 * boost);
 
                 var d = item.m_shared;
                 // Points depend on the food's stats and on how many kinds it carries, as Tuning
@@ -275,7 +275,7 @@ namespace Torrodex.Feats
                     if (f.m_item == null) continue;
                     // Up to +10% of each food's health, stamina and eitr, at the best factor among
                     // its kinds.
-                    float k = 0.10f * LoverFactor(__instance, KindOf(f.m_item));
+                    float k = Tuning.FoodMoreAt100 * LoverFactor(__instance, KindOf(f.m_item));
                     if (k <= 0f) continue;
                     hp += f.m_health * k; stamina += f.m_stamina * k; eitr += f.m_eitr * k;
                 }
