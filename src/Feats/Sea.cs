@@ -24,7 +24,7 @@ namespace Torrodex.Feats
             static void Postfix(Ship __instance, ref Vector3 __result)
             {
                 float f = Shared.Factor(Captain(__instance), SkillId.Seamanship);
-                if (f > 0f) __result *= 1f + 0.15f * f;
+                if (f > 0f) __result *= 1f + Tuning.SailForceAt100 * f;
             }
         }
 
@@ -40,7 +40,7 @@ namespace Torrodex.Feats
                 float f = Shared.Factor(Captain(__instance), SkillId.Seamanship);
                 // The base value is saved in __state, so the boost is never applied on top of
                 // itself.
-                if (f > 0f) __instance.m_backwardForce = __state * (1f + 0.25f * f);
+                if (f > 0f) __instance.m_backwardForce = __state * (1f + Tuning.PaddleForceAt100 * f);
             }
             // The ship's value is shared, so it is always put back afterwards.
             static void Finalizer(Ship __instance, float __state) => __instance.m_backwardForce = __state;
@@ -55,7 +55,7 @@ namespace Torrodex.Feats
                 // Unlike sails and hull, this uses the local player's skill, whoever is at the
                 // helm.
                 float f = TorrodexSkills.LocalFactor(SkillId.Seamanship);
-                if (f > 0f) __instance.m_rudderSpeed = __state * (1f + 0.3f * f);
+                if (f > 0f) __instance.m_rudderSpeed = __state * (1f + Tuning.RudderAt100 * f);
             }
             static void Finalizer(Ship __instance, float __state) => __instance.m_rudderSpeed = __state;
         }
@@ -72,7 +72,7 @@ namespace Torrodex.Feats
                 if (ship == null) return;
                 float f = Shared.Factor(Captain(ship), SkillId.Seamanship);
                 // Modify scales the damage types that HitData.m_damage holds.
-                if (f > 0f) hit.m_damage.Modify(1f - 0.35f * f);
+                if (f > 0f) hit.m_damage.Modify(1f - Tuning.ShipDamageCutAt100 * f);
             }
         }
 
@@ -117,15 +117,15 @@ namespace Torrodex.Feats
                 {
                     // Gain grows with speed up to 6, then stays flat; speeds of 1 or less give
                     // nothing under sail.
-                    TorrodexSkills.Raise(__instance, SkillId.Seamanship, 0.08f * Mathf.Min(1f, speed / 6f) * dt);
+                    TorrodexSkills.Raise(__instance, SkillId.Seamanship, Tuning.SeaPointsPerSecond * Mathf.Min(1f, speed / 6f) * dt);
                     // Navigation grows only close-hauled (wind from ahead, dot above 0.5) while the
                     // sail still catches it.
                     if (Vector3.Dot(EnvMan.instance.GetWindDir(), -ship.transform.forward) > 0.5f
                         && ship.GetWindAngleFactor() > 0.05f)
-                        TorrodexSkills.Raise(__instance, SkillId.Navigation, 0.05f * dt);
+                        TorrodexSkills.Raise(__instance, SkillId.Navigation, Tuning.NavPointsCloseHauled * dt);
                 }
                 else if (speed > 0.5f) // working the oars is seamanship at lower stakes
-                    TorrodexSkills.Raise(__instance, SkillId.Seamanship, 0.04f * dt);
+                    TorrodexSkills.Raise(__instance, SkillId.Seamanship, Tuning.PaddlePointsPerSecond * dt);
             }
         }
 
@@ -149,7 +149,7 @@ namespace Torrodex.Feats
                 float f = TorrodexSkills.Factor(player, sea ? SkillId.Navigation : SkillId.Cartography);
                 // The radius grows by up to 50% at a full factor, and the finalizer restores it
                 // even if the call throws.
-                if (f > 0f) __instance.m_exploreRadius = __state * (1f + (sea ? 0.5f : 0.5f) * f);
+                if (f > 0f) __instance.m_exploreRadius = __state * (1f + (sea ? Tuning.SeaSightAt100 : Tuning.LandSightAt100) * f);
             }
             static void Finalizer(Minimap __instance, float __state) => __instance.m_exploreRadius = __state;
             static void Postfix(Minimap __instance, Player player, float __state)
@@ -160,7 +160,7 @@ namespace Torrodex.Feats
                 bool sea = Ship.GetLocalShip() != null;
                 // Sea pixels are worth 0.01 points and land pixels 0.03; for example 100 new
                 // pixels on land give 3 points.
-                TorrodexSkills.Raise(player, sea ? SkillId.Navigation : SkillId.Cartography, s_newPixels * (sea ? 0.01f : 0.03f));
+                TorrodexSkills.Raise(player, sea ? SkillId.Navigation : SkillId.Cartography, s_newPixels * (sea ? Tuning.NavPointsPixel : Tuning.MapPointsPixel));
                 s_newPixels = 0;
             }
         }
