@@ -77,10 +77,10 @@ namespace Torrodex.Feats
             // named here takes the 0.8 default.
             switch (Utils.GetPrefabName(s.gameObject))
             {
-                case "piece_spinningwheel": return 0.4f;
-                case "charcoal_kiln":       return 0.3f;
-                case "piece_FrostKiln":     return 0.5f;
-                default:                    return 0.8f;
+                case "piece_spinningwheel": return Tuning.SpinPointsThread;
+                case "charcoal_kiln":       return Tuning.SmeltPointsCoal;
+                case "piece_FrostKiln":     return Tuning.SmeltPointsFrost;
+                default:                    return Tuning.SmeltPointsBar;
             }
         }
 
@@ -115,8 +115,8 @@ namespace Torrodex.Feats
                 // divided.
                 if (__result <= 0 || !Cfg.Enabled(SkillId.Brewing)) return;
                 float f = StationSkill(__instance.m_nview);
-                // Divides by Tuning.Shorter(1, 0.3, f) to shorten the brew time.
-                if (f > 0f) __result = __result / Tuning.Shorter(1f, 0.3f, f);
+                // Divides by Tuning.Shorter(1, BrewFasterAt100, f) to shorten the brew time.
+                if (f > 0f) __result = __result / Tuning.Shorter(1f, Tuning.BrewFasterAt100, f);
             }
         }
 
@@ -140,11 +140,11 @@ namespace Torrodex.Feats
                 float f = Shared.Factor(p, SkillId.Brewing);
                 // Keyed by fermenter on this client, the one that runs RPC_Tap, and consumed by
                 // its DelayedTap.
-                s_extraBottles[__instance] = UnityEngine.Random.value < Tuning.Chance(0.5f, f) ? 1 : 0;
+                s_extraBottles[__instance] = UnityEngine.Random.value < Tuning.Chance(Tuning.BrewExtraBottleChance, f) ? 1 : 0;
                 ExtraPlanned += s_extraBottles[__instance];
                 // Cleared so the next batch does not inherit the old brewer's speed.
                 SetStationSkill(__instance.m_nview, 0f);
-                Shared.Raise(p, SkillId.Brewing, 7f);
+                Shared.Raise(p, SkillId.Brewing, Tuning.BrewPointsFill + Tuning.BrewPointsTap);
             }
         }
 
@@ -229,8 +229,7 @@ namespace Torrodex.Feats
                 float f = StationSkill(__instance.m_nview);
                 if (f <= 0f) return;
                 __state = new Vector3(__state.x, __instance.GetFuel(), f);
-                // Both branches give 0.3.
-                float min = (SkillId)skill == SkillId.Spinning ? 0.3f : 0.3f;
+                float min = (SkillId)skill == SkillId.Spinning ? Tuning.SpinFasterAt100 : Tuning.SmeltFasterAt100;
                 // Changed only for this update; the Finalizer puts it back even if the update
                 // throws.
                 __instance.m_secPerProduct = Tuning.Shorter(__state.x, min, f);
@@ -243,7 +242,7 @@ namespace Torrodex.Feats
                 float spent = __state.y - __instance.GetFuel();
                 // A quarter of the spent fuel times the skill comes back: spent 1.0 at f 0.8
                 // returns 0.2.
-                if (spent > 0f) __instance.SetFuel(__instance.GetFuel() + spent * 0.25f * __state.z);
+                if (spent > 0f) __instance.SetFuel(__instance.GetFuel() + spent * Tuning.SmeltFuelSavedAt100 * __state.z);
             }
 
             static void Finalizer(Smelter __instance, Vector3 __state)
@@ -268,7 +267,7 @@ namespace Torrodex.Feats
                     Shared.Raise(Player.GetPlayer(filler), (SkillId)skill, PointsPerProduct(__instance));
                 // Spinning rolls on a 0.2 base, the others on 0.15, both scaled through
                 // Tuning.Chance by the skill stored on the machine.
-                float chance = Tuning.Chance((SkillId)skill == SkillId.Spinning ? 0.2f : 0.15f,
+                float chance = Tuning.Chance((SkillId)skill == SkillId.Spinning ? Tuning.SpinExtraChance : Tuning.SmeltExtraChance,
                     StationSkill(__instance.m_nview));
                 if (UnityEngine.Random.value >= chance) return;
                 s_inExtra = true;
@@ -302,11 +301,11 @@ namespace Torrodex.Feats
                 float f = Shared.Factor(p, SkillId.Beekeeping);
                 SetStationSkill(__instance.m_nview, f);
                 // Two points per unit of honey taken: four units give eight.
-                Shared.Raise(p, SkillId.Beekeeping, 2f * __state);
+                Shared.Raise(p, SkillId.Beekeeping, Tuning.BeePointsHoney * __state);
                 int extra = 0;
                 // One independent roll per unit harvested.
                 for (int i = 0; i < __state; i++)
-                    if (UnityEngine.Random.value < Tuning.Chance(0.4f, f)) extra++;
+                    if (UnityEngine.Random.value < Tuning.Chance(Tuning.HoneyExtraChance, f)) extra++;
                 for (int i = 0; i < extra; i++)
                 {
                     Vector2 c = UnityEngine.Random.insideUnitCircle * 0.5f;
@@ -330,7 +329,7 @@ namespace Torrodex.Feats
                 __state = __instance.m_secPerUnit;
                 if (!Cfg.Enabled(SkillId.Beekeeping) || !IsHive(__instance)) return;
                 float f = StationSkill(__instance.m_nview);
-                if (f > 0f) __instance.m_secPerUnit = Tuning.Shorter(__state, 0.3f, f);
+                if (f > 0f) __instance.m_secPerUnit = Tuning.Shorter(__state, Tuning.BeesFasterAt100, f);
             }
             /// <summary>
             /// Restores the prefab value after each update, even on exceptions, so the shortened
@@ -360,8 +359,8 @@ namespace Torrodex.Feats
                 if (z == null || z.GetFloat(ZDOVars.s_fuel, 0f) <= __state) return;
                 Player p = Shared.PlayerOf(sender);
                 // Every successful piece of wood pays 0.1 points.
-                Shared.Raise(p, SkillId.CampLife, 0.1f);
-                float f = 0.5f * Shared.Factor(p, SkillId.CampLife);
+                Shared.Raise(p, SkillId.CampLife, Tuning.CampPointsFuel);
+                float f = Tuning.FireLongerAt100 * Shared.Factor(p, SkillId.CampLife);
                 // A full skill adds half a fuel unit on top of the piece, never above m_maxFuel.
                 if (f > 0f) z.Set(ZDOVars.s_fuel, Mathf.Min(z.GetFloat(ZDOVars.s_fuel, 0f) + f, __instance.m_maxFuel));
             }
