@@ -19,7 +19,7 @@ internal static class Trade
     {
         // Example: price 100 at full skill gives 85; price 2 gives 2 (1.7 rounds up); prices of 1
         // or less stay unchanged.
-        return price <= 1 ? price : Mathf.Max(1, Mathf.RoundToInt(price * (1f - 0.15f * Mathf.Clamp01(f))));
+        return price <= 1 ? price : Mathf.Max(1, Mathf.RoundToInt(price * (1f - Tuning.BuyCheaperAt100 * Mathf.Clamp01(f))));
     }
 
     private static void Enter(StoreGui gui)
@@ -76,7 +76,7 @@ internal static class Trade
         private static void Postfix(StoreGui __instance, int __state)
         {
             int spent = __state - __instance.GetPlayerCoins();
-            if (spent > 0) TorrodexSkills.RaiseLocal(SkillId.Trading, spent * 0.1f);
+            if (spent > 0) TorrodexSkills.RaiseLocal(SkillId.Trading, spent * Tuning.TradePointsPerCoin);
         }
     }
 
@@ -91,10 +91,10 @@ internal static class Trade
             int got = __instance.GetPlayerCoins() - __state;
             if (p == null || got <= 0) return;
             // Only the bonus over the base payout is added, as coins.
-            int extra = Tuning.MoreAmount(got, 0.15f, TorrodexSkills.LocalFactor(SkillId.Trading), Random.value) - got;
+            int extra = Tuning.MoreAmount(got, Tuning.SellMoreAt100, TorrodexSkills.LocalFactor(SkillId.Trading), Random.value) - got;
             if (extra > 0 && __instance.m_coinPrefab != null) p.GetInventory().AddItem(__instance.m_coinPrefab.gameObject, extra);
             // Skill rises by a tenth of all coins received, bonus included.
-            TorrodexSkills.RaiseLocal(SkillId.Trading, (got + extra) * 0.1f);
+            TorrodexSkills.RaiseLocal(SkillId.Trading, (got + extra) * Tuning.TradePointsPerCoin);
         }
     }
 }
