@@ -505,10 +505,10 @@ public class SelfTest : MonoBehaviour
             var sh = p.GetComponent<Ship>();
             if (sh != null)
                 sb.AppendLine($"SHIP {p.name}: sailForceFactor {sh.m_sailForceFactor}, backwardForce {sh.m_backwardForce}, rudderSpeed {sh.m_rudderSpeed}, stearForce {sh.m_stearForce}, stearVel {sh.m_stearVelForceFactor}, waterImpactDamage {sh.m_waterImpactDamage}, hp {p.GetComponent<WearNTear>()?.m_health}");
-            var sh2 = p.GetComponent<Trader>();
-            if (sh2 != null)
-                sb.AppendLine($"TRADER {p.name} ({sh2.m_name}): " +
-                              string.Join(", ", sh2.m_items.Select(i => $"{i.m_prefab?.name} x{i.m_stack} {i.m_price}c{(string.IsNullOrEmpty(i.m_requiredGlobalKey) ? "" : " [" + i.m_requiredGlobalKey + "]")}")));
+            var tr = p.GetComponent<Trader>();
+            if (tr != null)
+                sb.AppendLine($"TRADER {p.name} ({tr.m_name}): " +
+                              string.Join(", ", tr.m_items.Select(i => $"{i.m_prefab?.name} x{i.m_stack} {i.m_price}c{(string.IsNullOrEmpty(i.m_requiredGlobalKey) ? "" : " [" + i.m_requiredGlobalKey + "]")}")));
             var cr = p.GetComponent<CraftingStation>();
             if (cr != null)
                 sb.AppendLine($"STATION {p.name} ({cr.m_name}): skill {cr.m_craftingSkill}");
@@ -641,10 +641,9 @@ public class SelfTest : MonoBehaviour
         // points routed through the server must arrive at the player
         SetLevel(p, SkillId.Trading, 0f);
         float before = Points(p, SkillId.Trading);
-        // Asks for 5 points on the skill with the numeric id 11, sent through the server back to
-        // this session. The result is read on Trading, so the id must belong to Trading. The wait
-        // is up to 5 s of game time.
-        ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), "Torrodex_Raise", 11, 5f);
+        // Asks for 5 points on Trading, sent through the server back to this session. The wait is
+        // up to 5 s of game time.
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), Shared.RaiseRpc, (int)SkillId.Trading, 5f);
         float until = Time.time + 5f;
         while (Points(p, SkillId.Trading) - before < 4.9f && Time.time < until) yield return null;
         Check(Points(p, SkillId.Trading) - before > 4.9f, $"mp: points sent through the server arrive ({Points(p, SkillId.Trading) - before:0.0} of 5)");
@@ -723,8 +722,6 @@ public class SelfTest : MonoBehaviour
         var sense = p.GetSEMan().GetStatusEffect("TorrodexWeatherSense".GetStableHashCode());
         if (sense != null) _report.Add("weather: HUD '" + Localization.instance.Localize(sense.m_name) + "' / '" + sense.GetIconText() + "'");
         yield return Shot("weather_hud");
-        // The returned value is not used.
-        Points(p, SkillId.WeatherLore);
 
         SetLevel(p, SkillId.WeatherLore, 0f);
         // Outdoors at level 0 for 6 s should be worth more than 0.05 points.
@@ -1208,12 +1205,12 @@ public class SelfTest : MonoBehaviour
         p.AddKnownText("afrektest_" + UnityEngine.Random.Range(0, 1000000), "A test text.");
         Check(Points(p, SkillId.RuneLore) - lore > 14f, $"lore: a new text teaches {Points(p, SkillId.RuneLore) - lore:0.0} points");
         SetLevel(p, SkillId.RuneLore, 100f);
-        float before10 = Points(p, SkillId.Smelting);
+        float smelt0 = Points(p, SkillId.Smelting);
         TorrodexSkills.Raise(p, SkillId.Smelting, 10f);
-        float gain5 = Points(p, SkillId.Smelting) - before10;
+        float smeltGain = Points(p, SkillId.Smelting) - smelt0;
         // At Rune Lore 100, a 10-point gain on another skill must come out as about 11 points, 10
         // % more.
-        Check(Mathf.Abs(gain5 - 11f) < 0.6f, $"lore: a rune master learns faster (10 points became {gain5:0.0})");
+        Check(Mathf.Abs(smeltGain - 11f) < 0.6f, $"lore: a rune master learns faster (10 points became {smeltGain:0.0})");
         ResetAll(p);
     }
 
@@ -1283,7 +1280,6 @@ public class SelfTest : MonoBehaviour
     private IEnumerator MapScene(Player p)
     {
         var radius = new float[2];
-        float mapPts = 0f;
         float mapGain = 0f;
         for (int k = 0; k < 2; k++)
         {
@@ -1296,9 +1292,9 @@ public class SelfTest : MonoBehaviour
             yield return new WaitForSeconds(2f);
 
             radius[k] = ExploredRadius(p.transform.position);
-            // mapPts is 0, so at level 0 this is all the points gained so far, including
-            // uncovering land on the way there.
-            if (k == 0) mapGain = Points(p, SkillId.Cartography) - mapPts;
+            // At level 0 this is all the points gained so far, including uncovering land on the
+            // way there.
+            if (k == 0) mapGain = Points(p, SkillId.Cartography);
             _report.Add($"map {k * 100}: explored radius about {radius[k]:0} m, {Points(p, SkillId.Cartography) - pts:0.00} points");
         }
         // A beginner's radius must be 40 to 75 m, and a master's more than 15 m wider.
