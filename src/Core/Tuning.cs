@@ -6,28 +6,28 @@ namespace Torrodex.Core
     /// </summary>
     public static class Tuning
     {
-        /// <summary>Fermenting duration falls by this much at Mead-maker 100.</summary>
+        /// <summary>Fermenting duration falls by this much at Brewing 100.</summary>
         public const float BrewFasterAt100 = 0.30f;
-        /// <summary>Chance of an extra bottle at Mead-maker 100.</summary>
+        /// <summary>Chance of an extra bottle at Brewing 100.</summary>
         public const float BrewExtraBottleChance = 0.50f;
-        /// <summary>Mead-maker points crafting a barrel / filling a keg / tapping it.</summary>
+        /// <summary>Brewing points for crafting a mead base / filling a barrel / tapping it.</summary>
         public const float BrewPointsCraftBase = 3f;
         public const float BrewPointsFill = 2f;
         public const float BrewPointsTap = 5f;
 
-        /// <summary>Smelting time falls by this much at Metalurgist 100.</summary>
+        /// <summary>Smelting time falls by this much at Smelting 100.</summary>
         public const float SmeltFasterAt100 = 0.30f;
-        /// <summary>Fuel consumption falls by this much at Metalurgist 100.</summary>
+        /// <summary>Fuel consumption falls by this much at Smelting 100.</summary>
         public const float SmeltFuelSavedAt100 = 0.25f;
-        /// <summary>Chance of extra output at Metalurgist 100.</summary>
+        /// <summary>Chance of extra output at Smelting 100.</summary>
         public const float SmeltExtraChance = 0.15f;
         public const float SmeltPointsBar = 0.8f;
         public const float SmeltPointsCoal = 0.3f;
         public const float SmeltPointsFrost = 0.5f;
 
-        /// <summary>The spinning wheel works this much faster at Spinner 100.</summary>
+        /// <summary>The spinning wheel works this much faster at Spinning 100.</summary>
         public const float SpinFasterAt100 = 0.30f;
-        /// <summary>Chance of extra thread at Spinner 100.</summary>
+        /// <summary>Chance of extra thread at Spinning 100.</summary>
         public const float SpinExtraChance = 0.20f;
         /// <summary>Materials saved when weaving, at 100.</summary>
         public const float WeaveSavedAt100 = 0.25f;
@@ -45,7 +45,7 @@ namespace Torrodex.Core
         /// <summary>Petting points come at most once in this many seconds, across all animals.</summary>
         public const float PetPointsCooldown = 30f;
 
-        /// <summary>A failed breeding's cooldown is cut by this much at Breeding 100.</summary>
+        /// <summary>The chance that a breeding update is skipped is cut by this much at Breeding 100.</summary>
         public const float BreedFailCutAt100 = 0.50f;
         /// <summary>Gestation is cut by this much at Breeding 100.</summary>
         public const float PregnancyShorterAt100 = 0.40f;
@@ -93,7 +93,7 @@ namespace Torrodex.Core
         public const float RunningFloor = 0.70f;
         public const float RunningFloorAt100 = 0.80f;
         public const float SeaSightAt100 = 0.5f;
-        /// <summary>Navigation points per pixel ridden, and per second close-hauled.</summary>
+        /// <summary>Navigation points per sea pixel uncovered, and per second close-hauled.</summary>
         public const float NavPointsPixel = 0.01f;
         public const float NavPointsCloseHauled = 0.05f;
         public const float LandSightAt100 = 0.5f;
@@ -109,12 +109,12 @@ namespace Torrodex.Core
         public const float WeatherPointsChange = 3f;
         public const float WeatherPointsPerMinuteOutside = 1.5f;
 
-        /// <summary>Pedlar: at 100 a piece buys this much cheaper and sells this much dearer.</summary>
+        /// <summary>Trading: at 100 a piece buys this much cheaper and sells this much dearer.</summary>
         public const float BuyCheaperAt100 = 0.15f;
         public const float SellMoreAt100 = 0.15f;
         public const float TradePointsPerCoin = 0.1f;
 
-        /// <summary>Rune lore: a new text takes this much less reading at 100.</summary>
+        /// <summary>Rune lore: every skill learns this much faster at 100.</summary>
         public const float LearnFasterAt100 = 0.10f;
         public const float RunePointsNewText = 15f;
         public const float RunePointsReread = 2f;

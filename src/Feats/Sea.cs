@@ -130,7 +130,7 @@ namespace Torrodex.Feats
         }
 
         // The map has no discovery ledger: UpdateExplore reveals a circle and reports nothing,
-        // so the school counts newly explored pixels as they are set — Cartography on land,
+        // so the patch counts newly explored pixels as they are set — Cartography on land,
         // Navigation on the boat, with a pixel of land worth more than a pixel of sea.
         static int s_newPixels;
         static bool s_exploring;
